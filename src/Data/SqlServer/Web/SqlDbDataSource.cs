@@ -174,6 +174,13 @@ namespace Devart.Data.SqlServer.Web
         result.CommandTimeout = csb.DefaultCommandTimeout;
         return result;
       }
+
+      public override System.Data.Common.DbDataAdapter CreateDataAdapter()
+      {
+        System.Data.Common.DbDataAdapter result = base.CreateDataAdapter();
+        result.ReturnProviderSpecificTypes = owner.ReturnProviderSpecificTypes;
+        return result;
+      }
     }
 
     private class PagingCommand : Devart.Data.SqlServer.SqlCommand
@@ -251,8 +258,11 @@ namespace Devart.Data.SqlServer.Web
           owner.maximumRows = e.Arguments.MaximumRows;
           // The count query is built from the command text before the sort is applied, so it
           // counts the unsorted result; ORDER BY inside the derived table is left as written.
-          SetRecordCountCommand(new SqlCommand("select count(*) from (" + e.Command.CommandText + ") a", 
-            (SqlConnection)e.Command.Connection));
+          SqlCommand countCommand = new SqlCommand("select count(*) from (" + e.Command.CommandText + ") a", 
+            (SqlConnection)e.Command.Connection);
+          foreach (ICloneable parameter in e.Command.Parameters)
+            countCommand.Parameters.Add(parameter.Clone());
+          SetRecordCountCommand(countCommand);
           SqlSelectStatement query = SqlSelectStatement.Parse(e.Command.CommandText, ParserBehavior.All);
           // An empty sort expression keeps the statement's own ORDER BY; a non-empty one replaces
           // every existing ORDER BY item.
