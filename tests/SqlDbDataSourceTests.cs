@@ -129,6 +129,12 @@ namespace Tests
       arguments.RetrieveTotalRowCount = true;
       Assert.Equal("Carol Alice", Names(source.Select(arguments)));
       Assert.Equal(2, arguments.TotalRowCount);
+
+      // In DataReader mode a connection that is open when the count runs is left open, not opened again.
+      source.DataSourceMode = SqlDataSourceMode.DataReader;
+      source.Selecting += (sender, e) => e.Command.Connection.Open();
+      Assert.Equal("Carol Alice", Names(source.Select(arguments = new DataSourceSelectArguments { RetrieveTotalRowCount = true })));
+      Assert.Equal(2, arguments.TotalRowCount);
     }
   }
 }

@@ -158,7 +158,8 @@ namespace Devart.Common.Web
       // A connection that was already open is left open; one that was closed is opened for the
       // count and closed again.
       bool close = recordCountCommand.Connection.State == ConnectionState.Closed;
-      recordCountCommand.Connection.Open();
+      if (close)
+        recordCountCommand.Connection.Open();
       try {
         using (IDataReader reader = recordCountCommand.ExecuteReader()) {
           if (reader.Read())
