@@ -182,9 +182,9 @@ namespace Devart.Common.Web
     /// <summary>
     /// Sets the command to execute for record count in the DbSqlDataSourceView.
     /// </summary>
-    protected void SetRecordCountCommand(DbCommand commmand)
+    protected void SetRecordCountCommand(DbCommand command)
     {
-      recordCountCommand = commmand;
+      recordCountCommand = command;
     }
   }
 }
